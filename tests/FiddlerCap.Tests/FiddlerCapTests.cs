@@ -1,0 +1,334 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Fiddler;
+using FiddlerCap2;
+using Ionic.Zip;
+using Microsoft.Win32;
+using Xunit;
+
+namespace FiddlerCap.Tests
+{
+    /// <summary>
+    /// Drives frmMain as a user does; each dialog it opens gets the next queued reply, or is closed (Cancel)
+    /// </summary>
+    public class FiddlerCapTests : IDisposable
+    {
+        private readonly frmMain oMain = new frmMain();
+        private readonly System.Windows.Forms.Timer oDialogs = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly Queue<Action<Form>> qReplies = new Queue<Action<Form>>();
+        private readonly List<string> listAsked = new List<string>();
+        private string sOriginRequest;
+
+        public FiddlerCapTests()
+        {
+            oDialogs.Tick += (s, e) =>
+            {
+                Form oDialog = Application.OpenForms.Cast<Form>().ToArray().LastOrDefault(f => f != oMain && f.Visible);
+                if (null == oDialog) return;
+                listAsked.Add(oDialog.Text);
+                if (qReplies.Count > 0) qReplies.Dequeue()(oDialog); else oDialog.Close();
+            };
+            oDialogs.Start();
+            oMain.Show();
+        }
+
+        public void Dispose()
+        {
+            if (!oMain.IsDisposed) oMain.Close();
+            oDialogs.Dispose();
+            // frmMain never takes its BeforeResponse handler off; a closed window's must not answer the next test's sessions
+            typeof(FiddlerApplication).GetField("BeforeResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
+        [Fact]
+        public void WindowOpensReadyToStartWithNothingOverlapping()
+        {
+            Assert.True(Get<Button>("btnStartCapture").Enabled);
+            Assert.False(Get<Button>("btnStopCapture").Enabled || Get<Button>("btnSave").Enabled || Get<Button>("btnClearCapture").Enabled || Get<Label>("lblCapCount").Visible);
+            Assert.Equal(0, lvSessions.Height);
+            var pnlControls = Get<Panel>("pnlControls");
+            foreach (Control oParent in pnlControls.Controls.Cast<Control>().Concat(new[] { pnlControls }))
+            {
+                foreach (Control oA in oParent.Controls) foreach (Control oB in oParent.Controls) Assert.True(oA == oB || !oA.Bounds.IntersectsWith(oB.Bounds), oA.Name + " overlaps " + oB.Name);
+            }
+        }
+
+        [Fact]
+        public void CaptureForwardsAndListsRequestsAndStopPutsTheProxyBack()
+        {
+            ProxyValue("ProxyServer", "prior:1", "ProxyEnable");
+            int iPort = Origin("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhello");
+            Click("btnStartCapture");
+            Assert.Equal("127.0.0.1:8889", ProxyValue("ProxyServer"));
+            Assert.EndsWith("\r\n\r\nhello", Through("POST http://127.0.0.1:" + iPort + "/a?b HTTP/1.1\r\nContent-Length: 3\r\n\r\nx=1"));
+            Assert.Matches("^POST /a\\?b HTTP/1.1\r\n(.*\r\n)*\r\nx=1$", sOriginRequest);
+            Assert.Equal(new[] { "200", "HTTP", "127.0.0.1:" + iPort, "/a?b" }, Row(0).Skip(1));
+            Assert.Equal("Captured: 1 sessions", Get<Label>("lblCapCount").Text);
+            Click("btnStopCapture");
+            Assert.Equal("prior:1", ProxyValue("ProxyServer"));
+            Assert.Null(ProxyValue("ProxyEnable"));
+            Assert.True(Get<Button>("btnSave").Enabled);
+            Assert.Throws<SocketException>(() => Through("GET / HTTP/1.1\r\n\r\n"));
+        }
+
+        [Fact]
+        public void WelcomePageIsAnsweredByTheProxyItself()
+        {
+            Click("btnStartCapture");
+            Assert.Contains("FiddlerCap is capturing", Through("GET http://fiddlercap.fiddler:8889/WelcomePage.htm HTTP/1.1\r\n\r\n"));
+            Assert.Equal("200", Row(0)[1]);
+        }
+
+        [Fact]
+        public void ProxyUnchunksReadsToCloseAnswers502TunnelsAndClosingPutsTheProxyBack()
+        {
+            ProxyValue("ProxyServer", "prior:2");
+            Click("btnStartCapture");
+            string sChunked = Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n6\r\n world\r\n0\r\n\r\n") + "/ HTTP/1.1\r\n\r\n");
+            Assert.Contains("\r\nContent-Length: 11\r\n", sChunked);
+            Assert.EndsWith("\r\n\r\nhello world", sChunked);
+            Assert.EndsWith("\r\n\r\nbye", Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\n\r\nbye") + "/ HTTP/1.1\r\n\r\n"));
+            Assert.StartsWith("HTTP/1.1 502", Through("GET http://127.0.0.1:1/ HTTP/1.1\r\n\r\n"));
+            Assert.EndsWith("\r\n\r\ntunnelled", Through("GET / HTTP/1.1\r\n\r\n", "127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\n\r\ntunnelled")));
+            Assert.Equal("502", Row(2)[1]);
+            Assert.Equal(new[] { "200", "HTTP", "CONNECT" }, Row(3).Skip(1).Take(3));
+            oMain.Close();
+            Assert.Equal("prior:2", ProxyValue("ProxyServer"));
+        }
+
+        [Fact]
+        public void DecryptHttpsListsEachRequestRefusesBadServerCertsAndClosingRemovesTheRoot()
+        {
+            CertMaker.removeFiddlerGeneratedCerts();
+            Get<CheckBox>("cbDecryptHTTPS").Checked = true;
+            Assert.Contains("Decrypting HTTPS Traffic", listAsked);
+            Assert.True(CertMaker.rootCertIsTrusted());
+            using (var oSecondRun = new frmMain())
+            {
+                Get<CheckBox>("cbDecryptHTTPS", oSecondRun).Checked = true;
+                Assert.False(Get<bool>("bCreatedRootCertificate", oSecondRun));
+            }
+            int iPort = Origin("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nsecret", true);
+            string sRequest = "GET /s HTTP/1.1\r\nHost: localhost:" + iPort + "\r\n\r\n";
+            OverrideCertificatePolicyHandler oAccept = (string sCN, X509Certificate oCert, X509Chain oChain, SslPolicyErrors oErrors, out bool bValid) => { bValid = "localhost" == sCN; return true; };
+            FiddlerApplication.OverrideServerCertificateValidation += oAccept;
+            Click("btnStartCapture");
+            Assert.EndsWith("\r\n\r\nsecret", Through(sRequest, "localhost:" + iPort, true));
+            FiddlerApplication.OverrideServerCertificateValidation -= oAccept;
+            Assert.Equal(new[] { "200", "HTTPS", "localhost:" + iPort, "/s" }, Row(1).Skip(1));
+            Assert.StartsWith("HTTP/1.1 502", Through(sRequest, "localhost:" + iPort, true));
+            oMain.Close();
+            Assert.False(CertMaker.rootCertExists());
+        }
+
+        [Fact]
+        public void SaveMasksSecretsAndDropsBinaryBodies()
+        {
+            Click("btnStartCapture");
+            Through("POST http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nContent-Type: image/png\r\nSet-Cookie: s=1\r\nContent-Length: 4\r\n\r\nPNG!") + "/p HTTP/1.1\r\nCookie: c=1\r\nAuthorization: Basic eA==\r\nContent-Length: 7\r\n\r\nsecret!");
+            Row(0);
+            Click("btnStopCapture");
+            Get<CheckBox>("cbStorePII").Checked = false;
+            using (ZipFile oZip = Save(1))
+            {
+                Assert.Matches("Cookie: <Removed by FiddlerCap>\r\nAuthorization: <Removed by FiddlerCap>\r\n(.*\r\n)*\r\nFiddlerCap removed body of length: 7$", Text(oZip, "raw/1_c.txt"));
+                Assert.Matches("Set-Cookie: <Removed by FiddlerCap>\r\n(.*\r\n)*\r\n$", Text(oZip, "raw/1_s.txt"));
+                Assert.Contains("N=\"log-drop-response-body\"", Text(oZip, "raw/1_m.xml"));
+            }
+        }
+
+        [Fact]
+        public void SaveKeepsWhatTheBoxesAskEncryptsWithAPasswordAndReportsAPathItCannotWrite()
+        {
+            Click("btnStartCapture");
+            Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nContent-Type: image/png\r\nContent-Length: 4\r\n\r\nPNG!") + "/p HTTP/1.1\r\nCookie: c=1\r\n\r\n");
+            Row(0);
+            Click("btnStopCapture");
+            Get<CheckBox>("cbStoreBinaries").Checked = true;
+            using (ZipFile oZip = Save(2, "pw"))
+            {
+                Assert.Throws<BadPasswordException>(() => Text(oZip, "raw/1_s.txt"));
+                oZip.Password = "pw";
+                Assert.Contains("\r\nCookie: c=1\r\n", Text(oZip, "raw/1_c.txt"));
+                Assert.EndsWith("\r\n\r\nPNG!", Text(oZip, "raw/1_s.txt"));
+            }
+            Assert.False(Utilities.WriteSessionArchive("/no/such/folder/x.saz", oMain.GetAllSessions(), null, false));
+        }
+
+        [Fact]
+        public void CommentsAndScreenshotsAreListedAndSaved()
+        {
+            qReplies.Enqueue(f => { f.Controls.OfType<TextBox>().First().Text = "it broke here"; f.AcceptButton.PerformClick(); });
+            Click("btnFlag");
+            Click("btnFlag");
+            qReplies.Enqueue(f => f.AcceptButton.PerformClick());
+            Click("btnFlag");
+            Click("btnAddScreenshot");
+            Assert.Equal(2, lvSessions.Items.Count);
+            Assert.Equal(new[] { "200", "HTTP", "USERCOMMENT", "/MARKER" }, Row(0).Skip(1));
+            Assert.Matches("^localhost /Screenshot_.*\\.jpg$", Row(1)[3] + " " + Row(1)[4]);
+            Click("btnStartCapture");
+            Click("btnStopCapture");
+            using (ZipFile oZip = Save(1))
+            {
+                Assert.Contains("N=\"ui-comments\" V=\"it broke here\"", Text(oZip, "raw/1_m.xml"));
+                Assert.Contains("\r\n\r\n\uFFFD\uFFFD\uFFFD\uFFFD\0\u0010JFIF", Text(oZip, "raw/2_s.txt"));
+            }
+        }
+
+        [Fact]
+        public void DeleteKeyShowDetailsAndClearCaptureActOnTheList()
+        {
+            for (int i = 0; i < 3; i++) Click("btnAddScreenshot");
+            lvSessions.Items[0].Selected = true;
+            typeof(frmMain).GetMethod("lvSessions_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oMain, new object[] { lvSessions, new KeyEventArgs(Keys.Delete) });
+            Assert.Equal(2, lvSessions.Items.Count);
+            int iHeight = oMain.Height;
+            Get<CheckBox>("cbShowDetails").Checked = true;
+            Assert.Equal(iHeight + 250, oMain.Height);
+            Get<CheckBox>("cbShowDetails").Checked = false;
+            Assert.Equal(0, lvSessions.Height);
+            Click("btnStartCapture");
+            Click("btnClearCapture");
+            Assert.Empty(lvSessions.Items);
+        }
+
+        [Fact]
+        public void SessionsOlderThanTheMinutesAreDiscarded()
+        {
+            Click("btnAddScreenshot");
+            Click("btnAddScreenshot");
+            var oOld = (Session)lvSessions.Items[0].Tag;
+            oOld.Timers.ServerDoneResponse = DateTime.Now.AddMinutes(-6);
+            Get<NumericUpDown>("txtMinutes").Value = 5;
+            Assert.Single(lvSessions.Items);
+            Assert.NotSame(oOld, lvSessions.Items[0].Tag);
+        }
+
+        [Fact]
+        public void ClearCookiesAndClearCacheEmptyOnlyTheirFolders()
+        {
+            string sHome = Environment.GetEnvironmentVariable("HOME"), sStore = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("HOME", sStore);
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../../../../../stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            try
+            {
+                foreach (string sFolder in new[] { "Cookies", "Cache" }) File.WriteAllText(Directory.CreateDirectory(sStore + "/.wininet/" + sFolder).FullName + "/x", "x");
+                Click("btnClearCookies");
+                Assert.Equal("WinINET cookies cleared.", Get<ToolStripStatusLabel>("sblStatus").Text);
+                Assert.Empty(Directory.GetFiles(sStore + "/.wininet/Cookies"));
+                Assert.NotEmpty(Directory.GetFiles(sStore + "/.wininet/Cache"));
+                Get<ToolStripMenuItem>("miToolsClearCache").PerformClick();
+                Assert.Empty(Directory.GetFiles(sStore + "/.wininet/Cache"));
+                Get<ToolStripMenuItem>("miToolsWinINETOptions").PerformClick();
+            }
+            finally { Environment.SetEnvironmentVariable("HOME", sHome); }
+        }
+
+        [Fact]
+        public void HelpMenusOpenAndExitAsksToSaveUnsavedSessions()
+        {
+            Get<ToolStripMenuItem>("miHelpGetHelp").PerformClick();
+            Get<ToolStripMenuItem>("miHelpAbout").PerformClick();
+            Click("btnAddScreenshot");
+            Get<ToolStripMenuItem>("miFileExit").PerformClick();
+            Assert.Equal(new[] { "About FiddlerCap", "Screenshot", "Save Capture?" }, listAsked);
+            Assert.True(oMain.IsDisposed);
+        }
+
+        /// <summary>Reads (after setting and deleting, if asked) a value of the user's system proxy settings</summary>
+        private static object ProxyValue(string sName, string sSet = null, string sDelete = null)
+        {
+            using (RegistryKey oKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            {
+                if (null != sSet) oKey.SetValue(sName, sSet);
+                if (null != sDelete) oKey.DeleteValue(sDelete, false);
+                return oKey.GetValue(sName);
+            }
+        }
+
+        private T Get<T>(string sName, frmMain oForm = null) { return (T)typeof(frmMain).GetField(sName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oForm ?? oMain); }
+
+        private void Click(string sButton) { Get<Button>(sButton).PerformClick(); }
+
+        private ListView lvSessions { get { return Get<ListView>("lvSessions"); } }
+
+        private string[] Row(int iRow)
+        {
+            for (int i = 0; i < 500 && !(lvSessions.Items.Count > iRow && int.TryParse(lvSessions.Items[iRow].SubItems[1].Text, out _)); i++) { Application.DoEvents(); Thread.Sleep(10); }
+            return lvSessions.Items[iRow].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(o => o.Text).ToArray();
+        }
+
+        private static string ReadHead(Stream oStream)
+        {
+            var sb = new StringBuilder();
+            int iByte;
+            while (!sb.ToString().EndsWith("\r\n\r\n") && (iByte = oStream.ReadByte()) > -1) sb.Append((char)iByte);
+            Match oLength = Regex.Match(sb.ToString(), @"Content-Length: (\d+)");
+            for (int i = oLength.Success ? int.Parse(oLength.Groups[1].Value) : 0; i > 0; i--) sb.Append((char)oStream.ReadByte());
+            return sb.ToString();
+        }
+
+        private static void Write(Stream oStream, string sText) { byte[] arr = Encoding.UTF8.GetBytes(sText); oStream.Write(arr, 0, arr.Length); }
+
+        /// <summary>A server on this machine that answers each request with sResponse and closes; over TLS with CertMaker's localhost certificate if bTls</summary>
+        private int Origin(string sResponse, bool bTls = false)
+        {
+            var oListener = new TcpListener(IPAddress.Loopback, 0);
+            oListener.Start();
+            new Thread(() =>
+            {
+                while (true) using (TcpClient oClient = oListener.AcceptTcpClient())
+                {
+                    Stream oStream = oClient.GetStream();
+                    if (bTls) { var oSsl = new SslStream(oStream); oSsl.AuthenticateAsServer(CertMaker.FindCert("localhost")); oStream = oSsl; }
+                    sOriginRequest = ReadHead(oStream);
+                    Write(oStream, sResponse);
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)oListener.LocalEndpoint).Port;
+        }
+
+        /// <summary>Sends a request through the proxy, inside a CONNECT tunnel to sTunnel if given, over TLS checked to come from FiddlerRoot if bTls</summary>
+        private static string Through(string sRequest, string sTunnel = null, bool bTls = false)
+        {
+            using (var oClient = new TcpClient("127.0.0.1", 8889))
+            {
+                Stream oStream = oClient.GetStream();
+                if (null != sTunnel) { Write(oStream, "CONNECT " + sTunnel + " HTTP/1.1\r\nHost: " + sTunnel + "\r\n\r\n"); ReadHead(oStream); }
+                if (bTls) { var oSsl = new SslStream(oStream, false, (o, oCert, oChain, oErrors) => oCert.Issuer.Contains("DO_NOT_TRUST_FiddlerRoot")); oSsl.AuthenticateAsClient("localhost"); oStream = oSsl; }
+                Write(oStream, sRequest);
+                return new StreamReader(oStream).ReadToEnd();
+            }
+        }
+
+        private ZipFile Save(int iFilterIndex, string sPassword = null)
+        {
+            string sFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".saz");
+            Get<SaveFileDialog>("dlgSaveZip").FilterIndex = iFilterIndex;
+            qReplies.Enqueue(f => { f.Controls.OfType<ComboBox>().First(o => o.Text.EndsWith(".saz")).Text = sFile; f.AcceptButton.PerformClick(); });
+            if (null != sPassword) qReplies.Enqueue(f => { f.Controls.OfType<TextBox>().First().Text = sPassword; f.AcceptButton.PerformClick(); });
+            Click("btnSave");
+            Assert.Equal("Capture saved to " + sFile, Get<ToolStripStatusLabel>("sblStatus").Text);
+            return ZipFile.Read(sFile);
+        }
+
+        private static string Text(ZipFile oZip, string sEntry)
+        {
+            var oBytes = new MemoryStream();
+            oZip[sEntry].Extract(oBytes);
+            return Encoding.UTF8.GetString(oBytes.ToArray());
+        }
+    }
+}
