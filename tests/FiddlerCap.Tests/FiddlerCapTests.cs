@@ -19,9 +19,7 @@ using Xunit;
 
 namespace FiddlerCap.Tests
 {
-    /// <summary>
-    /// Drives frmMain as a user does; each dialog it opens gets the next queued reply, or is closed (Cancel)
-    /// </summary>
+    /// <summary>Drives frmMain as a user does: each dialog gets the next queued reply, or is closed (Cancel)</summary>
     public class FiddlerCapTests : IDisposable
     {
         private readonly frmMain oMain = new frmMain();
@@ -47,7 +45,7 @@ namespace FiddlerCap.Tests
         {
             if (!oMain.IsDisposed) oMain.Close();
             oDialogs.Dispose();
-            // frmMain never takes its BeforeResponse handler off; a closed window's must not answer the next test's sessions
+            // frmMain never takes its BeforeResponse handler off: a closed window's must not answer the next test's sessions
             typeof(FiddlerApplication).GetField("BeforeResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
@@ -68,12 +66,11 @@ namespace FiddlerCap.Tests
         public void CaptureForwardsAndListsRequestsAndStopPutsTheProxyBack()
         {
             ProxyValue("ProxyServer", "prior:1", "ProxyEnable");
-            int iPort = Origin("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhello");
             Click("btnStartCapture");
             Assert.Equal("127.0.0.1:8889", ProxyValue("ProxyServer"));
-            Assert.EndsWith("\r\n\r\nhello", Through("POST http://127.0.0.1:" + iPort + "/a?b HTTP/1.1\r\nContent-Length: 3\r\n\r\nx=1"));
-            Assert.Matches("^POST /a\\?b HTTP/1.1\r\n(.*\r\n)*\r\nx=1$", sOriginRequest);
-            Assert.Equal(new[] { "200", "HTTP", "127.0.0.1:" + iPort, "/a?b" }, Row(0).Skip(1));
+            Assert.EndsWith("\r\n\r\nhello", Fetch("Content-Length: 5\r\n\r\nhello", "POST {0}/a?b HTTP/1.1\r\nContent-Length: 3\r\n\r\nx=1"));
+            Assert.Matches(@"^POST /a\?b HTTP/1.1\r\n(.*\r\n)*\r\nx=1$", sOriginRequest);
+            Assert.Equal(new[] { "200", "HTTP", Regex.Match(sOriginRequest, "Host: (.*)\r").Groups[1].Value, "/a?b" }, Row(0).Skip(1));
             Assert.Equal("Captured: 1 sessions", Get<Label>("lblCapCount").Text);
             Click("btnStopCapture");
             Assert.Equal("prior:1", ProxyValue("ProxyServer"));
@@ -95,12 +92,10 @@ namespace FiddlerCap.Tests
         {
             ProxyValue("ProxyServer", "prior:2");
             Click("btnStartCapture");
-            string sChunked = Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n6\r\n world\r\n0\r\n\r\n") + "/ HTTP/1.1\r\n\r\n");
-            Assert.Contains("\r\nContent-Length: 11\r\n", sChunked);
-            Assert.EndsWith("\r\n\r\nhello world", sChunked);
-            Assert.EndsWith("\r\n\r\nbye", Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\n\r\nbye") + "/ HTTP/1.1\r\n\r\n"));
+            Assert.Matches("\r\nContent-Length: 11\r\n(.*\r\n)*\r\nhello world$", Fetch("Transfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n6\r\n world\r\n0\r\n\r\n"));
+            Assert.EndsWith("\r\n\r\nbye", Fetch("\r\nbye"));
             Assert.StartsWith("HTTP/1.1 502", Through("GET http://127.0.0.1:1/ HTTP/1.1\r\n\r\n"));
-            Assert.EndsWith("\r\n\r\ntunnelled", Through("GET / HTTP/1.1\r\n\r\n", "127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\n\r\ntunnelled")));
+            Assert.EndsWith("\r\n\r\ntunnelled", Through("GET / HTTP/1.1\r\n\r\n", "127.0.0.1:" + Origin("\r\ntunnelled")));
             Assert.Equal("502", Row(2)[1]);
             Assert.Equal(new[] { "200", "HTTP", "CONNECT" }, Row(3).Skip(1).Take(3));
             oMain.Close();
@@ -119,15 +114,14 @@ namespace FiddlerCap.Tests
                 Get<CheckBox>("cbDecryptHTTPS", oSecondRun).Checked = true;
                 Assert.False(Get<bool>("bCreatedRootCertificate", oSecondRun));
             }
-            int iPort = Origin("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nsecret", true);
-            string sRequest = "GET /s HTTP/1.1\r\nHost: localhost:" + iPort + "\r\n\r\n";
+            string sHost = "localhost:" + Origin("Content-Length: 6\r\n\r\nsecret", true), sRequest = "GET /s HTTP/1.1\r\nHost: " + sHost + "\r\n\r\n";
             OverrideCertificatePolicyHandler oAccept = (string sCN, X509Certificate oCert, X509Chain oChain, SslPolicyErrors oErrors, out bool bValid) => { bValid = "localhost" == sCN; return true; };
             FiddlerApplication.OverrideServerCertificateValidation += oAccept;
             Click("btnStartCapture");
-            Assert.EndsWith("\r\n\r\nsecret", Through(sRequest, "localhost:" + iPort, true));
+            Assert.EndsWith("\r\n\r\nsecret", Through(sRequest, sHost, true));
             FiddlerApplication.OverrideServerCertificateValidation -= oAccept;
-            Assert.Equal(new[] { "200", "HTTPS", "localhost:" + iPort, "/s" }, Row(1).Skip(1));
-            Assert.StartsWith("HTTP/1.1 502", Through(sRequest, "localhost:" + iPort, true));
+            Assert.Equal(new[] { "200", "HTTPS", sHost, "/s" }, Row(1).Skip(1));
+            Assert.StartsWith("HTTP/1.1 502", Through(sRequest, sHost, true));
             oMain.Close();
             Assert.False(CertMaker.rootCertExists());
         }
@@ -135,10 +129,7 @@ namespace FiddlerCap.Tests
         [Fact]
         public void SaveMasksSecretsAndDropsBinaryBodies()
         {
-            Click("btnStartCapture");
-            Through("POST http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nContent-Type: image/png\r\nSet-Cookie: s=1\r\nContent-Length: 4\r\n\r\nPNG!") + "/p HTTP/1.1\r\nCookie: c=1\r\nAuthorization: Basic eA==\r\nContent-Length: 7\r\n\r\nsecret!");
-            Row(0);
-            Click("btnStopCapture");
+            Capture("Content-Type: image/png\r\nSet-Cookie: s=1\r\nContent-Length: 4\r\n\r\nPNG!", "POST {0}/p HTTP/1.1\r\nCookie: c=1\r\nAuthorization: Basic eA==\r\nContent-Length: 7\r\n\r\nsecret!");
             Get<CheckBox>("cbStorePII").Checked = false;
             using (ZipFile oZip = Save(1))
             {
@@ -151,10 +142,7 @@ namespace FiddlerCap.Tests
         [Fact]
         public void SaveKeepsWhatTheBoxesAskEncryptsWithAPasswordAndReportsAPathItCannotWrite()
         {
-            Click("btnStartCapture");
-            Through("GET http://127.0.0.1:" + Origin("HTTP/1.1 200 OK\r\nContent-Type: image/png\r\nContent-Length: 4\r\n\r\nPNG!") + "/p HTTP/1.1\r\nCookie: c=1\r\n\r\n");
-            Row(0);
-            Click("btnStopCapture");
+            Capture("Content-Type: image/png\r\nContent-Length: 4\r\n\r\nPNG!", "GET {0}/p HTTP/1.1\r\nCookie: c=1\r\n\r\n");
             Get<CheckBox>("cbStoreBinaries").Checked = true;
             using (ZipFile oZip = Save(2, "pw"))
             {
@@ -177,7 +165,7 @@ namespace FiddlerCap.Tests
             Click("btnAddScreenshot");
             Assert.Equal(2, lvSessions.Items.Count);
             Assert.Equal(new[] { "200", "HTTP", "USERCOMMENT", "/MARKER" }, Row(0).Skip(1));
-            Assert.Matches("^localhost /Screenshot_.*\\.jpg$", Row(1)[3] + " " + Row(1)[4]);
+            Assert.Matches(@"^localhost /Screenshot_.*\.jpg$", Row(1)[3] + " " + Row(1)[4]);
             Click("btnStartCapture");
             Click("btnStopCapture");
             using (ZipFile oZip = Save(1))
@@ -219,18 +207,18 @@ namespace FiddlerCap.Tests
         [Fact]
         public void ClearCookiesAndClearCacheEmptyOnlyTheirFolders()
         {
-            string sHome = Environment.GetEnvironmentVariable("HOME"), sStore = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Environment.SetEnvironmentVariable("HOME", sStore);
+            string sHome = Environment.GetEnvironmentVariable("HOME"), sStore = Path.GetTempPath() + Guid.NewGuid() + "/.wininet/";
+            Environment.SetEnvironmentVariable("HOME", Path.GetDirectoryName(sStore.TrimEnd('/')));
             Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../../../../../stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
             try
             {
-                foreach (string sFolder in new[] { "Cookies", "Cache" }) File.WriteAllText(Directory.CreateDirectory(sStore + "/.wininet/" + sFolder).FullName + "/x", "x");
+                foreach (string sFolder in new[] { "Cookies", "Cache" }) File.WriteAllText(Directory.CreateDirectory(sStore + sFolder).FullName + "/x", "x");
                 Click("btnClearCookies");
                 Assert.Equal("WinINET cookies cleared.", Get<ToolStripStatusLabel>("sblStatus").Text);
-                Assert.Empty(Directory.GetFiles(sStore + "/.wininet/Cookies"));
-                Assert.NotEmpty(Directory.GetFiles(sStore + "/.wininet/Cache"));
+                Assert.Empty(Directory.GetFiles(sStore + "Cookies"));
+                Assert.NotEmpty(Directory.GetFiles(sStore + "Cache"));
                 Get<ToolStripMenuItem>("miToolsClearCache").PerformClick();
-                Assert.Empty(Directory.GetFiles(sStore + "/.wininet/Cache"));
+                Assert.Empty(Directory.GetFiles(sStore + "Cache"));
                 Get<ToolStripMenuItem>("miToolsWinINETOptions").PerformClick();
             }
             finally { Environment.SetEnvironmentVariable("HOME", sHome); }
@@ -247,7 +235,6 @@ namespace FiddlerCap.Tests
             Assert.True(oMain.IsDisposed);
         }
 
-        /// <summary>Reads (after setting and deleting, if asked) a value of the user's system proxy settings</summary>
         private static object ProxyValue(string sName, string sSet = null, string sDelete = null)
         {
             using (RegistryKey oKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
@@ -264,6 +251,7 @@ namespace FiddlerCap.Tests
 
         private ListView lvSessions { get { return Get<ListView>("lvSessions"); } }
 
+        /// <summary>The row's texts, once its result is in</summary>
         private string[] Row(int iRow)
         {
             for (int i = 0; i < 500 && !(lvSessions.Items.Count > iRow && int.TryParse(lvSessions.Items[iRow].SubItems[1].Text, out _)); i++) { Application.DoEvents(); Thread.Sleep(10); }
@@ -282,7 +270,7 @@ namespace FiddlerCap.Tests
 
         private static void Write(Stream oStream, string sText) { byte[] arr = Encoding.UTF8.GetBytes(sText); oStream.Write(arr, 0, arr.Length); }
 
-        /// <summary>A server on this machine that answers each request with sResponse and closes; over TLS with CertMaker's localhost certificate if bTls</summary>
+        /// <summary>A server on this machine that answers each request with 200 and sResponse, then closes; over TLS with CertMaker's localhost certificate if bTls</summary>
         private int Origin(string sResponse, bool bTls = false)
         {
             var oListener = new TcpListener(IPAddress.Loopback, 0);
@@ -294,13 +282,13 @@ namespace FiddlerCap.Tests
                     Stream oStream = oClient.GetStream();
                     if (bTls) { var oSsl = new SslStream(oStream); oSsl.AuthenticateAsServer(CertMaker.FindCert("localhost")); oStream = oSsl; }
                     sOriginRequest = ReadHead(oStream);
-                    Write(oStream, sResponse);
+                    Write(oStream, "HTTP/1.1 200 OK\r\n" + sResponse);
                 }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)oListener.LocalEndpoint).Port;
         }
 
-        /// <summary>Sends a request through the proxy, inside a CONNECT tunnel to sTunnel if given, over TLS checked to come from FiddlerRoot if bTls</summary>
+        /// <summary>Sends a request through the proxy, in a CONNECT tunnel to sTunnel if given, over TLS that FiddlerRoot signed if bTls</summary>
         private static string Through(string sRequest, string sTunnel = null, bool bTls = false)
         {
             using (var oClient = new TcpClient("127.0.0.1", 8889))
@@ -313,9 +301,23 @@ namespace FiddlerCap.Tests
             }
         }
 
+        /// <summary>sRequest, with {0} for the origin's URL, through the proxy to an origin that answers sResponse</summary>
+        private string Fetch(string sResponse, string sRequest = "GET {0}/ HTTP/1.1\r\n\r\n")
+        {
+            return Through(String.Format(sRequest, "http://127.0.0.1:" + Origin(sResponse)));
+        }
+
+        private void Capture(string sResponse, string sRequest)
+        {
+            Click("btnStartCapture");
+            Fetch(sResponse, sRequest);
+            Row(0);
+            Click("btnStopCapture");
+        }
+
         private ZipFile Save(int iFilterIndex, string sPassword = null)
         {
-            string sFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".saz");
+            string sFile = Path.GetTempPath() + Guid.NewGuid() + ".saz";
             Get<SaveFileDialog>("dlgSaveZip").FilterIndex = iFilterIndex;
             qReplies.Enqueue(f => { f.Controls.OfType<ComboBox>().First(o => o.Text.EndsWith(".saz")).Text = sFile; f.AcceptButton.PerformClick(); });
             if (null != sPassword) qReplies.Enqueue(f => { f.Controls.OfType<TextBox>().First().Text = sPassword; f.AcceptButton.PerformClick(); });
