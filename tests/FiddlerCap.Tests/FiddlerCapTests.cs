@@ -26,6 +26,7 @@ namespace FiddlerCap.Tests
         private readonly System.Windows.Forms.Timer oDialogs = new System.Windows.Forms.Timer { Interval = 50 };
         private readonly Queue<Action<Form>> qReplies = new Queue<Action<Form>>();
         private readonly List<string> listAsked = new List<string>();
+        private readonly object[] arrPriorProxy = { ProxyValue("ProxyEnable"), ProxyValue("ProxyServer") };
         private string sOriginRequest;
 
         public FiddlerCapTests()
@@ -45,6 +46,8 @@ namespace FiddlerCap.Tests
         {
             if (!oMain.IsDisposed) oMain.Close();
             oDialogs.Dispose();
+            ProxyValue("ProxyEnable", arrPriorProxy[0], true);
+            ProxyValue("ProxyServer", arrPriorProxy[1], true);
             // frmMain never takes its BeforeResponse handler off: a closed window's must not answer the next test's sessions
             typeof(FiddlerApplication).GetField("BeforeResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
@@ -65,7 +68,8 @@ namespace FiddlerCap.Tests
         [Fact]
         public void CaptureForwardsAndListsRequestsAndStopPutsTheProxyBack()
         {
-            ProxyValue("ProxyServer", "prior:1", "ProxyEnable");
+            ProxyValue("ProxyServer", "prior:1", true);
+            ProxyValue("ProxyEnable", null, true);
             Click("btnStartCapture");
             Assert.Equal("127.0.0.1:8889", ProxyValue("ProxyServer"));
             Assert.EndsWith("\r\n\r\nhello", Fetch("Content-Length: 5\r\n\r\nhello", "POST {0}/a?b HTTP/1.1\r\nContent-Length: 3\r\n\r\nx=1"));
@@ -90,7 +94,7 @@ namespace FiddlerCap.Tests
         [Fact]
         public void ProxyUnchunksReadsToCloseAnswers502TunnelsAndClosingPutsTheProxyBack()
         {
-            ProxyValue("ProxyServer", "prior:2");
+            ProxyValue("ProxyServer", "prior:2", true);
             Click("btnStartCapture");
             Assert.Matches("\r\nContent-Length: 11\r\n(.*\r\n)*\r\nhello world$", Fetch("Transfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n6\r\n world\r\n0\r\n\r\n"));
             Assert.EndsWith("\r\n\r\nbye", Fetch("\r\nbye"));
@@ -235,12 +239,12 @@ namespace FiddlerCap.Tests
             Assert.True(oMain.IsDisposed);
         }
 
-        private static object ProxyValue(string sName, string sSet = null, string sDelete = null)
+        /// <summary>A value of the user's system proxy settings, after it is set to oValue (deleted if null) when bSet</summary>
+        private static object ProxyValue(string sName, object oValue = null, bool bSet = false)
         {
             using (RegistryKey oKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
             {
-                if (null != sSet) oKey.SetValue(sName, sSet);
-                if (null != sDelete) oKey.DeleteValue(sDelete, false);
+                if (bSet && null == oValue) oKey.DeleteValue(sName, false); else if (bSet) oKey.SetValue(sName, oValue);
                 return oKey.GetValue(sName);
             }
         }
