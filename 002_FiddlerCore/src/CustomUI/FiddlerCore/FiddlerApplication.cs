@@ -151,6 +151,7 @@ namespace Fiddler{
                             oStream = oSsl;
                         }
                         oHeaders.Remove("Proxy-Connection");
+                        oHeaders.Remove("Expect");
                         oHeaders["Connection"] = "close";
                         byte[] arrRequest = Utilities.Concat(oHeaders.ToByteArray(true, true, false), oS.requestBodyBytes);
                         oStream.Write(arrRequest, 0, arrRequest.Length);
