@@ -40,21 +40,17 @@ namespace Fiddler{
 
         public static bool rootCertIsTrusted()
         {
-            using (var oStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            if (!rootCertExists()) return false;
+            using (X509Store oStore = OpenRootStore(OpenFlags.ReadOnly))
             {
-                oStore.Open(OpenFlags.ReadOnly);
-                return rootCertExists() && oStore.Certificates.Find(X509FindType.FindByThumbprint, GetRootCertificate().Thumbprint, false).Count > 0;
+                return oStore.Certificates.Find(X509FindType.FindByThumbprint, GetRootCertificate().Thumbprint, false).Count > 0;
             }
         }
 
         public static bool trustRootCert()
         {
-            using (var oStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-            {
-                oStore.Open(OpenFlags.ReadWrite);
-                oStore.Add(GetRootCertificate());
-                return true;
-            }
+            using (X509Store oStore = OpenRootStore(OpenFlags.ReadWrite)) oStore.Add(GetRootCertificate());
+            return true;
         }
 
         /// <summary>Takes the root out of the Root store, and deletes it and every host certificate made from it</summary>
@@ -62,15 +58,19 @@ namespace Fiddler{
         {
             if (rootCertExists())
             {
-                using (var oStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-                {
-                    oStore.Open(OpenFlags.ReadWrite);
-                    oStore.Remove(GetRootCertificate());
-                }
+                using (X509Store oStore = OpenRootStore(OpenFlags.ReadWrite)) oStore.Remove(GetRootCertificate());
                 File.Delete(sRootFile);
             }
             lock (dictHostCerts) dictHostCerts.Clear();
             return true;
+        }
+
+        /// <summary>The CurrentUser Root store, opened</summary>
+        private static X509Store OpenRootStore(OpenFlags oFlags)
+        {
+            var oStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            oStore.Open(oFlags);
+            return oStore;
         }
 
         /// <summary>The root's certificate, without its private key</summary>
