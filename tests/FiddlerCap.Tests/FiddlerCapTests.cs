@@ -113,6 +113,7 @@ namespace FiddlerCap.Tests
             Get<CheckBox>("cbDecryptHTTPS").Checked = true;
             Assert.Contains("Decrypting HTTPS Traffic", listAsked);
             Assert.True(CertMaker.rootCertIsTrusted());
+            Assert.ThrowsAny<Exception>(() => new X509Certificate2(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/FiddlerCore/DO_NOT_TRUST_FiddlerRoot.pfx", "FiddlerCore"));
             using (var oSecondRun = new frmMain())
             {
                 Get<CheckBox>("cbDecryptHTTPS", oSecondRun).Checked = true;

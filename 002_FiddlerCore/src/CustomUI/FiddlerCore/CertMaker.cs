@@ -2,6 +2,7 @@ namespace Fiddler{
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using Org.BouncyCastle.Asn1.X509;
     using Org.BouncyCastle.Crypto;
@@ -14,13 +15,14 @@ namespace Fiddler{
 
     /// <summary>
     /// Makes the root certificate that signs a certificate for each decrypted host. The root and its key are kept in a
-    /// PKCS#12 file in the user's application data; trusted means in the CurrentUser Root store.
+    /// PKCS#12 file in the user's application data, under a random password that only this user can unprotect; trusted means
+    /// in the CurrentUser Root store.
     /// </summary>
     public static class CertMaker
     {
         private const string sRootCN = "DO_NOT_TRUST_FiddlerRoot";
-        private const string sPassword = "FiddlerCore";
         private static readonly string sRootFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FiddlerCore", sRootCN + ".pfx");
+        private static readonly string sPasswordFile = Path.ChangeExtension(sRootFile, ".key");
         private static readonly Dictionary<string, X509Certificate2> dictHostCerts = new Dictionary<string, X509Certificate2>(StringComparer.OrdinalIgnoreCase);
 
         public static bool rootCertExists()
@@ -63,6 +65,16 @@ namespace Fiddler{
             }
             lock (dictHostCerts) dictHostCerts.Clear();
             return true;
+        }
+
+        /// <summary>The password of the root's file: made once, kept in sPasswordFile protected for this user</summary>
+        private static string sPassword
+        {
+            get
+            {
+                if (!File.Exists(sPasswordFile)) File.WriteAllBytes(sPasswordFile, ProtectedData.Protect(SecureRandom.GetNextBytes(new SecureRandom(), 32), null, DataProtectionScope.CurrentUser));
+                return Convert.ToBase64String(ProtectedData.Unprotect(File.ReadAllBytes(sPasswordFile), null, DataProtectionScope.CurrentUser));
+            }
         }
 
         /// <summary>The CurrentUser Root store, opened</summary>
