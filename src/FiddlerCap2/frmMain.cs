@@ -450,12 +450,12 @@ LOCSTRINGS.Resources.ABOUTBOX_TRANSLATORNAME), "About FiddlerCap", MessageBoxBut
                 sScheme = "?";
             }
 
-            var _newItem2 = new ListViewItem(oSession.id.ToString());
-            oSession.ViewItem = _newItem2;
-            _newItem2.SubItems.AddRange(new string[] { " - ", sScheme, oSession.host, oSession.PathAndQuery });
-            if (oSession.isTunnel) { _newItem2.SubItems[3].Text = "CONNECT"; _newItem2.SubItems[1].Text = String.Empty; };
-            lvSessions.Items.Add(_newItem2);
-            _newItem2.Tag = oSession;
+            var oLVI = new ListViewItem(oSession.id.ToString());
+            oSession.ViewItem = oLVI;
+            oLVI.SubItems.AddRange(new string[] { " - ", sScheme, oSession.host, oSession.PathAndQuery });
+            if (oSession.isTunnel) { oLVI.SubItems[3].Text = "CONNECT"; oLVI.SubItems[1].Text = String.Empty; };
+            lvSessions.Items.Add(oLVI);
+            oLVI.Tag = oSession;
 
             lblCapCount.Text = String.Format(LOCSTRINGS.Resources.MAIN_CAPTURECOUNT, lvSessions.Items.Count);
 
