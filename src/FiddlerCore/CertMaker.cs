@@ -23,6 +23,7 @@ namespace Fiddler{
         private const string sRootCN = "DO_NOT_TRUST_FiddlerRoot";
         private static readonly string sRootFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FiddlerCore", sRootCN + ".pfx");
         private static readonly string sPasswordFile = Path.ChangeExtension(sRootFile, ".key");
+        private static string m_sPassword;
         private static readonly Dictionary<string, X509Certificate2> dictHostCerts = new Dictionary<string, X509Certificate2>(StringComparer.OrdinalIgnoreCase);
 
         public static bool rootCertExists()
@@ -67,13 +68,14 @@ namespace Fiddler{
             return true;
         }
 
-        /// <summary>The password of the root's file: made once, kept in sPasswordFile protected for this user</summary>
+        /// <summary>The password of the root's file: made once, kept in sPasswordFile protected for this user, read once a run</summary>
         private static string sPassword
         {
             get
             {
+                if (null != m_sPassword) return m_sPassword;
                 if (!File.Exists(sPasswordFile)) File.WriteAllBytes(sPasswordFile, ProtectedData.Protect(SecureRandom.GetNextBytes(new SecureRandom(), 32), null, DataProtectionScope.CurrentUser));
-                return Convert.ToBase64String(ProtectedData.Unprotect(File.ReadAllBytes(sPasswordFile), null, DataProtectionScope.CurrentUser));
+                return m_sPassword = Convert.ToBase64String(ProtectedData.Unprotect(File.ReadAllBytes(sPasswordFile), null, DataProtectionScope.CurrentUser));
             }
         }
 
